@@ -54,7 +54,9 @@ public sealed class AppDatabase
             plainCommand.ExecuteNonQuery();
             return plainConnection;
         }
-        var connection = new SqliteConnection(Builder(pooled: true));
+        // The first open is keyed by ApplyCipher itself, as in SealPlain: SQLCipher only takes
+        // cipher_compatibility before the key is first used, and a keyed open reads at once.
+        var connection = new SqliteConnection(Builder(pooled: _verified));
         using var command = connection.CreateCommand();
         if (!_verified)
         {

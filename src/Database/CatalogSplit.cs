@@ -81,7 +81,7 @@ public static class CatalogSplit
                 serverList.Add(new ServerRow(row.Id, group.Key, child++,
                     row.Name, host, row.Port > 0 ? row.Port : 3389,
                     row.DesktopWidth, row.DesktopHeight, row.ColorDepth,
-                    row.State, row.DefaultUserId));
+                    row.State, row.DefaultUserId, ConnectionProtocol.Rdp, null, null));
             }
         }
         // Both stores are written before the marker and the drop, so a failure here leaves the

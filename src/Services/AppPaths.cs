@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace RdpMAN.Services;
 
 public static class AppPaths
