@@ -48,6 +48,13 @@ namespace MSTSCLib
         exDiscReasonProtocolRangeEnd = 32767
     }
 
+    [ComImport]
+    [Guid("222C4B5D-45D9-4DF0-A7C6-60CF9089D285")]
+    [TypeIdentifier]
+    public interface IMsRdpClientAdvancedSettings6
+    {
+    }
+
     /// <summary>
     /// This interface is matched to the real COM interface by its GUID and declares only the
     /// members used. The gap methods keep each declared member at its true vtable slot.
@@ -187,6 +194,7 @@ namespace MSTSCLib
     [TypeIdentifier("8C11EFA1-92C3-11D1-BC1E-00C04FA31489", "MSTSCLib.IMsTscAxEvents_Event")]
     [ComEventInterface(typeof(IMsTscAxEvents), typeof(IMsTscAxEvents))]
     [ComImport]
+    [Guid("336D5562-EFA8-482E-8CB3-C5C0FC7A7DB6")]
     public interface IMsTscAxEvents_Event
     {
         /// <summary>

@@ -69,7 +69,7 @@ public partial class TreeNodeVM : ObservableObject
     /// Builds the whole subtree recursively; each child records its direct parent folder's name as
     /// FolderName.
     /// </summary>
-    public static TreeNodeVM From(ConnectionNode node, string folderName)
+    public static TreeNodeVM From(ConnectionNode node, string folderName = "")
     {
         var vm = new TreeNodeVM(node, folderName);
         // Children of a non-folder node are ignored.
