@@ -4,8 +4,8 @@ using System.Runtime.CompilerServices;
 
 namespace RdpMAN.Tests;
 
-// Points the program's Documents folder (on Linux: $HOME) at a folder of the tests' own before
-// AppPaths is first touched.
+// Points the program's Documents folder (on Linux: $HOME/Documents, used only when it exists) at a
+// folder of the tests' own before AppPaths is first touched.
 internal static class TestHome
 {
     public static string Root { get; private set; } = "";
@@ -14,7 +14,7 @@ internal static class TestHome
     internal static void Init()
     {
         Root = Path.Combine(Path.GetTempPath(), "rdpman-tests-" + Environment.ProcessId);
-        Directory.CreateDirectory(Root);
+        Directory.CreateDirectory(Path.Combine(Root, "Documents"));
         Environment.SetEnvironmentVariable("HOME", Root);
         foreach (var name in new[] { "XDG_DOCUMENTS_DIR", "XDG_CONFIG_HOME", "XDG_DATA_HOME" })
             Environment.SetEnvironmentVariable(name, null);

@@ -118,6 +118,10 @@ public sealed class AppDatabase
                 "Veritabanı açılamadı. Belgeler\\rdpman içeriği bu oturuma ait olmayabilir. Kurulum klasöründeki Backup altındaki .txt dosyasından istemcileri içe aktarabilirsiniz.");
         }
 
+        // Keeps the key on this connection so that DbMigrations can ATTACH the side stores, which
+        // are sealed with the same key but their own salt.
+        TryPragma(command, "PRAGMA cipher_store_pass = ON;");
+
         // SQLCipher 4 uyumluluğu.
         try
         {
@@ -217,9 +221,11 @@ public sealed class AppDatabase
             {
                 File.Delete(sealed_);
             }
+            // ATTACH takes the open flags of this connection, so it must be allowed to create the
+            // sealed file.
             var read = new SqliteConnectionStringBuilder
             {
-                DataSource = clean, Mode = SqliteOpenMode.ReadWrite, Pooling = false,
+                DataSource = clean, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false,
             };
             using (var connection = new SqliteConnection(read.ToString()))
             {
@@ -234,6 +240,10 @@ public sealed class AppDatabase
                 command.ExecuteNonQuery();
                 command.Parameters.Clear();
                 command.CommandText = "SELECT sqlcipher_export('sealed');";
+                command.ExecuteNonQuery();
+                // sqlcipher_export leaves user_version behind; without it Migrate would build the
+                // schema again over the copied tables.
+                command.CommandText = $"PRAGMA sealed.user_version = {DbMigrations.UserVersion(connection)};";
                 command.ExecuteNonQuery();
                 command.CommandText = "DETACH DATABASE sealed;";
                 command.ExecuteNonQuery();
