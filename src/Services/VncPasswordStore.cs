@@ -50,7 +50,7 @@ public sealed class VncPasswordStore
     }
 
     // Anahtar bir kez alınır; yoksa üretilip credential_key ayarına yazılır.
-    private byte[] Key()
+    internal byte[] Key()
     {
         if (_key is not null)
         {
