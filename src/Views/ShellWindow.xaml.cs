@@ -2,11 +2,19 @@ using System.Windows;
 
 namespace RdpMAN.Views;
 
-// SKELETON (issue 6 fills this in): holds the pane while the layout is detached.
+/// <summary>
+/// Holds the connection pane while the layout is detached; the main window places it beside its
+/// pane edge.
+/// </summary>
 public partial class ShellWindow : Window
 {
-    public ShellWindow()
+    public ShellWindow(ConnectionPane pane)
     {
         InitializeComponent();
+        Content = pane;
+        SizeChanged += (_, e) =>
+        {
+            if (e.WidthChanged) pane.OnShellSize(e.NewSize.Width);
+        };
     }
 }
