@@ -57,7 +57,8 @@ namespace MSTSCLib
 
     /// <summary>
     /// This interface is matched to the real COM interface by its GUID and declares only the
-    /// members used. The gap methods keep each declared member at its true vtable slot.
+    /// members used. The gap methods keep each declared member at its true vtable slot, and each
+    /// property declares set before get because the control puts put_ before get_ in its vtable.
     /// </summary>
     [ComImport]
     [Guid("26036036-4010-4578-8091-0DB9A1EDF9C3")]
@@ -73,25 +74,25 @@ namespace MSTSCLib
         void _VtblGap1_10();
 
         [DispId(173)]
-        int ContainerHandledFullScreen { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(173)] get; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(173)] [param: In] set; }
+        int ContainerHandledFullScreen { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(173)] [param: In] set; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(173)] get; }
 
         [SpecialName]
         void _VtblGap2_16();
 
         [DispId(108)]
-        int RDPPort { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(108)] get; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(108)] [param: In] set; }
+        int RDPPort { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(108)] [param: In] set; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(108)] get; }
 
         [SpecialName]
         void _VtblGap3_51();
 
         [DispId(165)]
-        int singleConnectionTimeout { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(165)] get; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(165)] [param: In] set; }
+        int singleConnectionTimeout { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(165)] [param: In] set; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(165)] get; }
 
         [SpecialName]
         void _VtblGap4_14();
 
         [DispId(184)]
-        bool SmartSizing { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(184)] get; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(184)] [param: In] set; }
+        bool SmartSizing { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(184)] [param: In] set; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(184)] get; }
 
         [SpecialName]
         void _VtblGap5_6();
@@ -106,25 +107,25 @@ namespace MSTSCLib
         void _VtblGap6_4();
 
         [DispId(189)]
-        bool GrabFocusOnConnect { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(189)] get; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(189)] [param: In] set; }
+        bool GrabFocusOnConnect { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(189)] [param: In] set; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(189)] get; }
 
         [SpecialName]
         void _VtblGap7_14();
 
         [DispId(200)]
-        int PerformanceFlags { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(200)] get; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(200)] [param: In] set; }
+        int PerformanceFlags { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(200)] [param: In] set; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(200)] get; }
 
         [SpecialName]
         void _VtblGap8_12();
 
         [DispId(212)]
-        uint AuthenticationLevel { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(212)] get; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(212)] [param: In] set; }
+        uint AuthenticationLevel { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(212)] [param: In] set; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(212)] get; }
 
         [SpecialName]
         void _VtblGap9_24();
 
         [DispId(17)]
-        bool EnableCredSspSupport { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(17)] get; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(17)] [param: In] set; }
+        bool EnableCredSspSupport { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(17)] [param: In] set; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [DispId(17)] get; }
     }
 
     /// <summary>
