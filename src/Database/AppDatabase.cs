@@ -38,8 +38,8 @@ public sealed class AppDatabase
     // Nesne oluşturulurken dosya yoksa true.
     public bool CreatedNew { get; }
 
-    // Düz SQLite dosyası anahtarsız ve havuzsuz açılır; aksi halde anahtarla havuzlu
-    // açılır ve ilk açılışta şifreleme ayarları doğrulanır.
+    // Düz SQLite dosyası anahtarsız ve havuzsuz açılır; aksi halde ilk açılış ApplyCipher ile
+    // anahtarlanıp doğrulanır, sonrakiler anahtarla havuzlu açılır.
     public SqliteConnection Open()
     {
         var started = Stopwatch.GetTimestamp();
