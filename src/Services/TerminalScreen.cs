@@ -174,7 +174,7 @@ public sealed class TerminalScreen
             // Clears the scroll-back above the screen.
             var drop = Top;
             _lines.RemoveRange(0, drop);
-            _row -= drop;
+            _row = Math.Max(0, _row - drop);
             _savedRow = Math.Max(0, _savedRow - drop);
             return;
         }

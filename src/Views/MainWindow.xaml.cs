@@ -207,6 +207,8 @@ public partial class MainWindow : Window
         if (_shellWindow is not null) return;
         PaneHost.Child = null;
         var shell = new ShellWindow(Pane) { Owner = this };
+        // Ctrl+K and F11 also work while the pane window has the focus.
+        shell.PreviewKeyDown += Window_PreviewKeyDown;
         // Closed from outside (Alt+F4): the pane comes back into the main window.
         shell.Closed += (_, _) =>
         {

@@ -64,6 +64,7 @@ public sealed class VncHost : UserControl, IDisposable
         if (_disposed) return;
         var attempt = ++_attempt;
         Release();
+        _tab.Status = "Bağlanıyor";
         var password = !_tab.PromptPassword && _tab.VncPasswordId is { } id ? _vm.OpenVncPassword(id) : null;
         password ??= VncPasswordDialog.Ask(Window.GetWindow(this) ?? Application.Current.MainWindow, _tab.Name, _vm);
         // Parola sorulurken sekme kapanmış ya da yeniden bağlan istenmiş olabilir.
@@ -88,7 +89,6 @@ public sealed class VncHost : UserControl, IDisposable
             Release();
             _tab.Status = reason;
         });
-        _tab.Status = "Bağlanıyor";
         try
         {
             await client.ConnectAsync(_tab.Host, _tab.Port, password);
