@@ -529,7 +529,7 @@ v0.21
         return null;
     }
 
-    private static string? FolderParentId(IEnumerable<TreeNodeVM> nodes, string id)
+    internal static string? FolderParentId(IEnumerable<TreeNodeVM> nodes, string id)
     {
         foreach (var node in nodes)
         {
@@ -732,7 +732,7 @@ v0.21
         return host.Length > 0 && !host.Any(char.IsWhiteSpace);
     }
 
-    private static IEnumerable<TreeNodeVM> Flatten(IEnumerable<TreeNodeVM> nodes)
+    internal static IEnumerable<TreeNodeVM> Flatten(IEnumerable<TreeNodeVM> nodes)
     {
         foreach (var node in nodes)
         {

@@ -77,7 +77,7 @@ public partial class MainWindow
         }));
         menu.Items.Add(new Separator());
         menu.Items.Add(CatalogEntry("Düzenle", () => EditServer(node)));
-        var parent = CatalogParentId(_vm.Roots, node.Id) ?? CatalogRoot.Id;
+        var parent = MainViewModel.FolderParentId(_vm.Roots, node.Id) ?? CatalogRoot.Id;
         menu.Items.Add(CatalogSubmenu("Klasöre taşı",
             CatalogFolders().Select(folder => CatalogEntry(folder.Label, () => _vm.MoveNode(node.Id, folder.Id), folder.Id == parent))));
         var locked = _vm.IsOrderLocked(node.Id);
@@ -202,7 +202,7 @@ public partial class MainWindow
                 DeletePicked();
                 break;
             case Key.Enter:
-                if (CatalogNodes(_vm.Roots).FirstOrDefault(node => node.IsSelected && !node.IsFolder) is { } server) ActivateServer(server);
+                if (MainViewModel.Flatten(_vm.Roots).FirstOrDefault(node => node.IsSelected && !node.IsFolder) is { } server) ActivateServer(server);
                 break;
             case Key.Up or Key.Down when control:
                 _vm.NudgeServers(_vm.PickedServerItems().Select(item => item.Id).ToList(), up: e.Key == Key.Up);
@@ -240,7 +240,7 @@ public partial class MainWindow
 
     private void EditServer(TreeNodeVM node)
     {
-        var folderId = CatalogParentId(_vm.Roots, node.Id) ?? CatalogRoot.Id;
+        var folderId = MainViewModel.FolderParentId(_vm.Roots, node.Id) ?? CatalogRoot.Id;
         var current = new ServerFields(node.Name, node.Host, node.Port, node.Protocol, folderId, node.DefaultUserId);
         var fields = ServerEditDialog.Ask(this, "Bağlantıyı düzenle", _vm, CatalogFolders(), current);
         if (fields is not null) _vm.UpdateServer(node.Id, fields.Name, fields.Host, fields.Port, fields.FolderId, fields.UserId, fields.Protocol);
@@ -284,7 +284,7 @@ public partial class MainWindow
         MessageBox.Show(this, question, "RdpMAN", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
     private string SelectedFolderId() =>
-        CatalogNodes(_vm.Roots).FirstOrDefault(node => node.IsFolder && node.IsSelected)?.Id ?? CatalogRoot.Id;
+        MainViewModel.Flatten(_vm.Roots).FirstOrDefault(node => node.IsFolder && node.IsSelected)?.Id ?? CatalogRoot.Id;
 
     // Every folder as "Main / Alt / ...", Main first.
     private List<(string Id, string Label)> CatalogFolders()
@@ -300,19 +300,6 @@ public partial class MainWindow
         }
         Walk(_vm.Roots.OrderBy(node => node.Id == CatalogRoot.Id ? 0 : 1), "");
         return folders;
-    }
-
-    private static IEnumerable<TreeNodeVM> CatalogNodes(IEnumerable<TreeNodeVM> nodes) =>
-        nodes.SelectMany(node => CatalogNodes(node.Children).Prepend(node));
-
-    private static string? CatalogParentId(IEnumerable<TreeNodeVM> nodes, string id)
-    {
-        foreach (var node in nodes)
-        {
-            if (node.Children.Any(child => child.Id == id)) return node.Id;
-            if (CatalogParentId(node.Children, id) is { } found) return found;
-        }
-        return null;
     }
 
     // The nearest TreeViewItem above the element under the mouse; a Run or other content element

@@ -109,14 +109,8 @@ public partial class MainWindow
 
     private Button SessionRow(SessionTabVM tab)
     {
-        var dot = new System.Windows.Shapes.Ellipse
-        {
-            Width = 8,
-            Height = 8,
-            Fill = SessionBrush(tab),
-            Margin = new Thickness(2, 0, 8, 0),
-            VerticalAlignment = VerticalAlignment.Center
-        };
+        // The tab strip's dot, bound to the tab, so both show the same state colours.
+        var dot = new System.Windows.Shapes.Ellipse { Style = (Style)FindResource("TabDot"), DataContext = tab };
         var name = new TextBlock { Text = tab.Name, VerticalAlignment = VerticalAlignment.Center };
         var detail = new TextBlock
         {
@@ -139,13 +133,6 @@ public partial class MainWindow
         };
         return button;
     }
-
-    // Green: connected and on screen; blue: connected but not shown, or still connecting; grey:
-    // anything else.
-    private static SolidColorBrush SessionBrush(SessionTabVM tab) =>
-        tab.State == ConnectionState.Connected && tab.IsActive ? new SolidColorBrush(Color.FromRgb(34, 197, 94))
-        : tab.State == ConnectionState.Connected || tab.Status == "Bağlanıyor" ? new SolidColorBrush(Color.FromRgb(59, 130, 246))
-        : new SolidColorBrush(Color.FromRgb(148, 163, 184));
 
     // The tab strip's right-click menu for one tab (the frame's tab strip calls it).
     private ContextMenu TabContextMenu(SessionTabVM tab)
