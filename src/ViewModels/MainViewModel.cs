@@ -880,18 +880,21 @@ v0.21
 
     public void UpdateServer(string id, string name, string host, int port, string? folderId, string? defaultUserId, string protocol)
     {
+        var (label, server) = ConnectionAddress.Resolve(name, host);
+        if (server.Length == 0) return;
         Mutate(roots =>
         {
             if (!TryParent(roots, id, null, out var was)) return;
-            if (!Detach(roots, id, out var node) || node is null) return;
-            var (label, server) = ConnectionAddress.Resolve(name, host);
-            if (server.Length == 0) return;
+            // The server keeps its slot unless another folder is chosen; an empty id means Main.
+            var moves = was != (string.IsNullOrEmpty(folderId) ? CatalogRoot.Id : folderId);
+            var node = Find(roots, id);
+            if (moves && !Detach(roots, id, out node) || node is null) return;
             node.Name = label;
             node.Host = server;
             node.Port = port;
             node.Protocol = ConnectionProtocol.Normalize(protocol);
             node.DefaultUserId = defaultUserId;
-            AddChild(roots, folderId, node);
+            if (moves) AddChild(roots, folderId, node);
         });
     }
 
@@ -1115,7 +1118,9 @@ v0.21
         if (incoming.Count == 0) return 0;
         Mutate(roots =>
         {
-            foreach (var folder in incoming) MergeFolder(roots, folder);
+            // CatalogRoot.Place puts imported groups under Main, so they are merged there.
+            var main = Find(roots, CatalogRoot.Id)?.Children ?? roots;
+            foreach (var folder in incoming) MergeFolder(main, folder);
         });
         return incoming.Count;
     }
