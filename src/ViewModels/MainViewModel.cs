@@ -618,8 +618,7 @@ v0.21
     private void SetLive(string nodeId, bool connected)
     {
         var state = connected ? ConnectionState.Connected : ConnectionState.Offline;
-        var tab = Tabs.FirstOrDefault(item => item.NodeId == nodeId);
-        if (tab is not null) tab.State = state;
+        foreach (var tab in Tabs.Where(item => item.NodeId == nodeId)) tab.State = state;
         var node = Flatten(Roots).FirstOrDefault(item => item.Id == nodeId);
         if (node is not null) node.State = state;
     }

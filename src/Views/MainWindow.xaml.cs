@@ -55,10 +55,13 @@ public partial class MainWindow : Window
     {
         if (_shellWindow is not { } shell) return;
         var main = MainBounds();
-        var edge = _vm.PaneOnRight ? main.Right : main.Left;
-        var onEdge = shell.Left + SnapInset < edge && shell.Left + shell.ActualWidth - SnapInset > edge
+        bool OnEdge(double edge) => shell.Left + SnapInset < edge && shell.Left + shell.ActualWidth - SnapInset > edge
             && shell.Top < main.Bottom && shell.Top + shell.ActualHeight > main.Top;
-        if (!onEdge)
+        // Dropped across the other edge, the pane changes sides and joins there.
+        var onSide = OnEdge(_vm.PaneOnRight ? main.Right : main.Left);
+        if (!onSide && OnEdge(_vm.PaneOnRight ? main.Left : main.Right))
+            _vm.SetPaneOnRight(!_vm.PaneOnRight);
+        else if (!onSide)
         {
             PlaceShell();
             return;
@@ -243,7 +246,8 @@ public partial class MainWindow : Window
     {
         if (_shellWindow is not { } shell || WindowState == WindowState.Minimized) return;
         var main = MainBounds();
-        var width = _vm.PaneCompact ? MainViewModel.RailWidth : _vm.TreeWidth;
+        // A width saved on a wider desktop is kept within this screen.
+        var width = Math.Min(_vm.PaneCompact ? MainViewModel.RailWidth : _vm.TreeWidth, SystemParameters.VirtualScreenWidth);
         var left = _vm.PaneOnRight ? main.Right : main.Left - width;
         shell.Width = width;
         shell.Height = main.Height;
@@ -300,6 +304,11 @@ public partial class MainWindow : Window
     private void Tab_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         if (sender is FrameworkElement { DataContext: SessionTabVM tab }) _vm.ActiveTab = tab;
+    }
+
+    private void TabLog_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: SessionTabVM tab }) LogToFile(tab);
     }
 
     private void Tab_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
