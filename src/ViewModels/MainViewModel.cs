@@ -1144,17 +1144,20 @@ v0.21
         return added;
     }
 
-    public void MoveNode(string id, string? folderId)
+    public void MoveNode(IReadOnlyList<string> ids, string? folderId)
     {
         Mutate(roots =>
         {
-            var node = Find(roots, id);
-            if (node is null) return;
-            if (node.IsFolder) return;
-            var current = TryParent(roots, id, null, out var was) ? was : null;
-            if (current == folderId) return;
-            if (!Detach(roots, id, out node) || node is null) return;
-            AddChild(roots, folderId, node);
+            foreach (var id in ids)
+            {
+                var node = Find(roots, id);
+                if (node is null) continue;
+                if (node.IsFolder) continue;
+                var current = TryParent(roots, id, null, out var was) ? was : null;
+                if (current == folderId) continue;
+                if (!Detach(roots, id, out node) || node is null) continue;
+                AddChild(roots, folderId, node);
+            }
         });
     }
 

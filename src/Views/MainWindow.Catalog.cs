@@ -79,10 +79,7 @@ public partial class MainWindow
         menu.Items.Add(CatalogEntry("Düzenle", () => EditServer(node)));
         var parent = MainViewModel.FolderParentId(_vm.Roots, node.Id) ?? CatalogRoot.Id;
         menu.Items.Add(CatalogSubmenu("Klasöre taşı",
-            CatalogFolders().Select(folder => CatalogEntry(folder.Label, () =>
-            {
-                foreach (var id in _vm.PickedServers(node.Id)) _vm.MoveNode(id, folder.Id);
-            }, folder.Id == parent))));
+            CatalogFolders().Select(folder => CatalogEntry(folder.Label, () => _vm.MoveNode(_vm.PickedServers(node.Id), folder.Id), folder.Id == parent))));
         var locked = _vm.IsOrderLocked(node.Id);
         menu.Items.Add(CatalogEntry(locked ? "Sabitlemeyi kaldır" : "Sırayı sabitle", () => _vm.SetOrderLocked(_vm.PickedServers(node.Id), !locked)));
         menu.Items.Add(CatalogEntry("Yukarı", () => _vm.NudgeServers(_vm.PickedServers(node.Id), up: true)));
