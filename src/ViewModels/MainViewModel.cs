@@ -1259,8 +1259,8 @@ v0.21
 
     /// <summary>
     /// A null or empty parent means the "000000" root. If the wanted parent is missing, the node is
-    /// silently dropped, so in UpdateServer and MoveNode a detached node is lost from the snapshot
-    /// that is saved.
+    /// silently dropped, so a node that UpdateServer or MoveNode detaches to change its folder is
+    /// lost from the snapshot that is saved.
     /// </summary>
     private static void AddChild(List<ConnectionNode> roots, string? parentId, ConnectionNode node)
     {
