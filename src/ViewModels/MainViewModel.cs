@@ -1117,9 +1117,13 @@ v0.21
         if (incoming.Count == 0) return 0;
         Mutate(roots =>
         {
-            // CatalogRoot.Place puts imported groups under Main, so they are merged there.
+            // CatalogRoot.Place puts imported groups and servers under Main, so they are merged there.
             var main = Find(roots, CatalogRoot.Id)?.Children ?? roots;
-            foreach (var folder in incoming) MergeFolder(main, folder);
+            foreach (var node in incoming)
+            {
+                if (node.IsFolder) MergeFolder(main, node);
+                else if (!ServerExists(main, node.Name, node.Host ?? "", node.Port)) main.Add(node);
+            }
         });
         return incoming.Count;
     }
