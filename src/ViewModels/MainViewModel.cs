@@ -1119,7 +1119,9 @@ v0.21
         {
             // CatalogRoot.Place puts imported groups and servers under Main, so they are merged there.
             var main = Find(roots, CatalogRoot.Id)?.Children ?? roots;
-            MergeChildren(main, incoming);
+            foreach (var node in incoming)
+                if (node.IsFolder) MergeFolder(main, node);
+                else if (!ServerExists(main, node.Name, node.Host ?? "", node.Port)) main.Add(node);
         });
         return incoming.Count;
     }
@@ -1232,16 +1234,11 @@ v0.21
             return;
         }
 
-        MergeChildren(existing.Children, incoming.Children);
-    }
-
-    private static void MergeChildren(List<ConnectionNode> siblings, IEnumerable<ConnectionNode> incoming)
-    {
-        foreach (var child in incoming)
+        foreach (var child in incoming.Children)
         {
-            if (child.IsFolder) MergeFolder(siblings, child);
-            else if (!ServerExists(siblings, child.Name, child.Host ?? "", child.Port))
-                siblings.Add(child);
+            if (child.IsFolder) MergeFolder(existing.Children, child);
+            else if (!ServerExists(existing.Children, child.Name, child.Host ?? "", child.Port))
+                existing.Children.Add(child);
         }
     }
 
