@@ -121,8 +121,10 @@ public class CatalogDatabaseTests
         Assert.False(DbMigrations.TableExists(check, "nodes_legacy"));
     }
 
-    [Fact]
-    public void CatalogSplitMovesLegacyTableIntoFolderAndNodeStores()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void CatalogSplitMovesLegacyTableIntoFolderAndNodeStores(bool earlierRunStoppedAfterFolders)
     {
         var app = new AppDatabase(PlainFile(LegacyNodes + """
             ALTER TABLE nodes ADD COLUMN default_user_id TEXT NULL;
@@ -134,6 +136,8 @@ public class CatalogDatabaseTests
         var nodes = new AppDatabase(TestHome.NewDatabasePath());
         folders.Migrate();
         nodes.Migrate();
+        if (earlierRunStoppedAfterFolders)
+            new FolderRepository(folders).ReplaceAll([new FolderRow("123456", "Ofis", 0, true)]);
 
         CatalogSplit.Run(app, folders, nodes);
 

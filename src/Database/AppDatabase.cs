@@ -63,7 +63,15 @@ public sealed class AppDatabase
             // İlk açılışta havuzda kalan eski bağlantılar atılır.
             SqliteConnection.ClearPool(connection);
             connection.Open();
-            ApplyCipher(command);
+            try
+            {
+                ApplyCipher(command);
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
+            }
             _verified = true;
         }
         else

@@ -27,11 +27,12 @@ public static class CatalogSplit
             DbMigrations.SetUserVersion(connection, 3);
             return;
         }
-        // If the marker is set or either target store already has rows, the legacy data is not
+        // If the marker is set or both target stores already have rows, the legacy data is not
         // copied again; the old table is still dropped so this branch runs at most once per table.
+        // Servers are written last, so folders alone mean an earlier run stopped halfway.
         if (Setting(connection, DoneKey) == "done" ||
-            new FolderRepository(folders).Count() > 0 ||
-            new NodeRepository(nodes).Count() > 0)
+            (new FolderRepository(folders).Count() > 0 &&
+             new NodeRepository(nodes).Count() > 0))
         {
             // Arada yazılan yeni veriyi kaybetmemek için tekrar taşıma.
             DropLegacy(connection);
@@ -74,7 +75,7 @@ public static class CatalogSplit
             foreach (var row in group.OrderBy(row => row.SortOrder))
             {
                 // A blank host falls back to the name; a server with neither is skipped.
-                var host = string.IsNullOrWhiteSpace(row.Host) ? row.Name : row.Host.Trim();
+                var host = string.IsNullOrWhiteSpace(row.Host) ? row.Name.Trim() : row.Host.Trim();
                 if (host.Length == 0)
                     continue; // Adresi olmayan kaydı içe aktarmayız.
                 // A port of zero or less is stored as 3389.
@@ -153,7 +154,7 @@ public static class CatalogSplit
             var child = 0;
             foreach (var row in group.OrderBy(row => row.SortOrder))
             {
-                var host = string.IsNullOrWhiteSpace(row.Host) ? row.Name : row.Host.Trim();
+                var host = string.IsNullOrWhiteSpace(row.Host) ? row.Name.Trim() : row.Host.Trim();
                 if (host.Length == 0)
                     continue;
                 serverCommand.Parameters["$id"].Value = row.Id;

@@ -30,7 +30,7 @@ public static class FolderColors
             return null;
         }
 
-        return TryParse(hex, out _) ? hex.ToUpperInvariant() : null;
+        return TryParse(hex, out _) ? hex.Trim().ToUpperInvariant() : null;
     }
 
     /// <summary>Donmuş renk fırçası; <c>null</c> / parse edilemez değer için <c>null</c>.</summary>

@@ -670,7 +670,7 @@ v0.21
 
     private void RefreshRam()
     {
-        var process = Process.GetCurrentProcess();
+        using var process = Process.GetCurrentProcess();
         // Integer division by 1024*1024 rounds down to whole megabytes.
         var mb = process.WorkingSet64 / (1024 * 1024);
         RamText = $"RAM {mb} MB";
