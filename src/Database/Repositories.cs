@@ -66,7 +66,7 @@ public sealed class NodeRepository
                     ? state
                     : default,
                 DefaultUserId: reader.IsDBNull(10) ? null : reader.GetString(10),
-                Protocol: reader.IsDBNull(11) ? "rdp" : reader.GetString(11),
+                Protocol: reader.IsDBNull(11) ? ConnectionProtocol.Rdp : reader.GetString(11),
                 SshVersion: reader.IsDBNull(12) ? null : reader.GetInt32(12),
                 VncPasswordId: reader.IsDBNull(13) ? null : reader.GetString(13),
                 ConnectCount: reader.IsDBNull(14) ? 0 : reader.GetInt32(14),

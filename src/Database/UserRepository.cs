@@ -32,7 +32,7 @@ public sealed class UserRepository
                 Username = reader.GetString(1),
                 Domain = reader.IsDBNull(2) ? "" : reader.GetString(2),
                 Kind = reader.IsDBNull(4) || reader.GetString(4).Length == 0
-                    ? "rdp"
+                    ? ConnectionProtocol.Rdp
                     : reader.GetString(4),
             };
             // The protected password is read as non-null text, so every row needs a value in

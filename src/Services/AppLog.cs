@@ -29,7 +29,7 @@ public static class AppLog
             var levels = new LoggingLevelSwitch(ReadLevel());
             _root = new LoggerConfiguration()
                 .MinimumLevel.ControlledBy(levels)
-                .WriteTo.Sink(new DaySizedFileSink(AppPaths.Logs, 1073741824L), restrictedToMinimumLevel: LogEventLevel.Verbose)
+                .WriteTo.Sink(new DaySizedFileSink(AppPaths.Logs, DaySizedFileSink.DefaultMaxBytes), restrictedToMinimumLevel: LogEventLevel.Verbose)
                 .CreateLogger();
             _factory = new SerilogLoggerFactory(_root, dispose: false);
             _factory.CreateLogger("AppLog").LogInformation("Log basladi surum={Version} seviye={Level}", "Build 1.28", levels.MinimumLevel);

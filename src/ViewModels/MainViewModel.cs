@@ -284,7 +284,7 @@ v0.21
     [ObservableProperty]
     private bool showQuickConnect;
     [ObservableProperty]
-    private string quickProtocol = "rdp";
+    private string quickProtocol = ConnectionProtocol.Rdp;
     [ObservableProperty]
     private string quickConnectLabel = "";
     [ObservableProperty]
@@ -742,11 +742,11 @@ v0.21
 
     public IReadOnlyList<UserAccount> Users() => _users.List();
     public IReadOnlyList<UserAccount> Users(string kind) => _users.List().Where(user => user.Kind == kind).ToList();
-    public void AddUser(string username, string domain, string password, string kind = "rdp") => _users.Add(username, domain, password, kind);
+    public void AddUser(string username, string domain, string password, string kind = ConnectionProtocol.Rdp) => _users.Add(username, domain, password, kind);
     public IReadOnlyList<(string Id, string Name)> VncPasswords() => _vncPasswords.List();
     public void AddVncPassword(string name, string password) => _vncPasswords.Add(name, password);
     public string OpenVncPassword(string id) => _vncPasswords.Open(id);
-    public void UpdateUser(string id, string username, string domain, string password, string kind = "rdp") => _users.Update(id, username, domain, password, kind);
+    public void UpdateUser(string id, string username, string domain, string password, string kind = ConnectionProtocol.Rdp) => _users.Update(id, username, domain, password, kind);
     public void RemoveUser(string id)
     {
         // Folder and server links to the user are cleared before the user record is deleted, so
@@ -765,7 +765,7 @@ v0.21
         {
             // With no parent given, a new folder goes under "000000"; if that root is missing, it
             // becomes a top-level node.
-            var parent = string.IsNullOrEmpty(parentId) ? Find(roots, "000000") : Find(roots, parentId);
+            var parent = string.IsNullOrEmpty(parentId) ? Find(roots, CatalogRoot.Id) : Find(roots, parentId);
             if (parent is null) roots.Add(folder);
             else parent.Children.Add(folder);
         });
@@ -809,7 +809,7 @@ v0.21
     {
         Mutate(roots =>
         {
-            var main = Find(roots, "000000");
+            var main = Find(roots, CatalogRoot.Id);
             if (main is null || !main.IsFolder) return;
             StampUser(main.Children, string.IsNullOrEmpty(main.DefaultUserId) ? null : main.DefaultUserId);
         });
@@ -903,7 +903,7 @@ v0.21
     /// </summary>
     public void DeleteNode(string id)
     {
-        if (id == "000000") return;
+        if (id == CatalogRoot.Id) return;
         var removedIds = new List<string>();
         Mutate(roots =>
         {
@@ -1266,8 +1266,8 @@ v0.21
     /// </summary>
     private static void AddChild(List<ConnectionNode> roots, string? parentId, ConnectionNode node)
     {
-        if (string.IsNullOrEmpty(parentId) || parentId == "000000")
-            Find(roots, "000000")?.Children.Add(node);
+        if (string.IsNullOrEmpty(parentId) || parentId == CatalogRoot.Id)
+            Find(roots, CatalogRoot.Id)?.Children.Add(node);
         else
             Find(roots, parentId)?.Children.Add(node);
     }

@@ -64,7 +64,7 @@ public partial class ConnectionPane : System.Windows.Controls.UserControl
         // stays empty in full mode.
         data.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName != "PaneCompact") return;
+            if (e.PropertyName != nameof(MainViewModel.PaneCompact)) return;
             CloseDrawer();
             QueueRail();
         };
@@ -254,7 +254,7 @@ public partial class ConnectionPane : System.Windows.Controls.UserControl
             Content = host,
             HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled,
-            MaxWidth = Math.Max(ColumnWidth, area.Width - 48 - RowHeight)
+            MaxWidth = Math.Max(ColumnWidth, area.Width - MainViewModel.RailWidth - RowHeight)
         };
         var border = new Border { BorderThickness = new Thickness(1), Padding = new Thickness(4), Child = scroll };
         border.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
@@ -287,7 +287,7 @@ public partial class ConnectionPane : System.Windows.Controls.UserControl
     private static int FitRows(int count, int wanted, Size area)
     {
         var maxRows = Math.Max(1, (int)((area.Height - RowHeight) / RowHeight));
-        var maxColumns = Math.Max(1, (int)((area.Width - 48 - 32) / 194));
+        var maxColumns = Math.Max(1, (int)((area.Width - MainViewModel.RailWidth - 32) / 194));
         var rows = Math.Min(wanted, maxRows);
         // Only when the wanted row count would need more columns than fit are rows recomputed from
         // maxColumns, still capped by maxRows, so on a very small screen the drawer scrolls
@@ -312,7 +312,7 @@ public partial class ConnectionPane : System.Windows.Controls.UserControl
             VerticalAlignment = System.Windows.VerticalAlignment.Center
         };
         badge.SetResourceReference(TextBlock.ForegroundProperty,
-            node.Protocol == "rdp" ? "MutedBrush" : "AccentBrush");
+            node.Protocol == ConnectionProtocol.Rdp ? "MutedBrush" : "AccentBrush");
         var name = new TextBlock
         {
             Text = node.Name,

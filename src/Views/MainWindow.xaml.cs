@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Microsoft.Extensions.Logging;
+using RdpMAN.Models;
 using RdpMAN.Services;
 using RdpMAN.ViewModels;
 
@@ -171,8 +172,8 @@ public partial class MainWindow : Window
         {
             UserControl host = tab.Protocol switch
             {
-                "ssh" => new SshHost(tab),
-                "vnc" => new VncHost(tab, _vm),
+                ConnectionProtocol.Ssh => new SshHost(tab),
+                ConnectionProtocol.Vnc => new VncHost(tab, _vm),
                 _ => new RdpHost(tab)
             };
             _sessionHosts[tab] = host;
