@@ -47,7 +47,7 @@ public sealed class AppDatabase
         // read it. Once an encrypted open has succeeded, this check is skipped.
         if (!_verified && IsPlainSqlite(_path))
         {
-            var plainConnection = new SqliteConnection(Builder(pooled: false));
+            var plainConnection = new SqliteConnection(ConnectionString(pooled: false));
             plainConnection.Open();
             using var plainCommand = plainConnection.CreateCommand();
             plainCommand.CommandText = "PRAGMA foreign_keys = ON;";
@@ -56,7 +56,7 @@ public sealed class AppDatabase
         }
         // The first open is keyed by ApplyCipher itself, as in SealPlain: SQLCipher only takes
         // cipher_compatibility before the key is first used, and a keyed open reads at once.
-        var connection = new SqliteConnection(Builder(pooled: _verified));
+        var connection = new SqliteConnection(ConnectionString(pooled: _verified));
         using var command = connection.CreateCommand();
         if (!_verified)
         {
@@ -86,7 +86,7 @@ public sealed class AppDatabase
         return connection;
     }
 
-    private string Builder(bool pooled)
+    private string ConnectionString(bool pooled)
     {
         var builder = new SqliteConnectionStringBuilder
         {
@@ -218,22 +218,22 @@ public sealed class AppDatabase
             return;
         }
         var folder = Path.GetDirectoryName(_path) ?? Services.AppPaths.Root;
-        var clean = Path.Combine(folder, "rdpman.copy.db");
-        var sealed_ = Path.Combine(folder, "rdpman.sealed.db");
+        var copyPath = Path.Combine(folder, "rdpman.copy.db");
+        var sealedPath = Path.Combine(folder, "rdpman.sealed.db");
         try
         {
             // The export works on a copy, so the original file stays untouched until the final
             // replace.
-            CopyShared(_path, clean);
-            if (File.Exists(sealed_))
+            CopyShared(_path, copyPath);
+            if (File.Exists(sealedPath))
             {
-                File.Delete(sealed_);
+                File.Delete(sealedPath);
             }
             // ATTACH takes the open flags of this connection, so it must be allowed to create the
             // sealed file.
             var read = new SqliteConnectionStringBuilder
             {
-                DataSource = clean, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false,
+                DataSource = copyPath, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false,
             };
             using (var connection = new SqliteConnection(read.ToString()))
             {
@@ -241,7 +241,7 @@ public sealed class AppDatabase
                 using var command = connection.CreateCommand();
                 // The path is embedded in a SQL literal, so single quotes are doubled; the key
                 // itself goes in as a parameter.
-                var destination = sealed_.Replace('\\', '/').Replace("'", "''");
+                var destination = sealedPath.Replace('\\', '/').Replace("'", "''");
                 command.CommandText =
                     $"ATTACH DATABASE '{destination}' AS sealed KEY $key;";
                 command.Parameters.AddWithValue("$key", _key);
@@ -261,7 +261,7 @@ public sealed class AppDatabase
             SqliteConnection.ClearAllPools();
             var check = new SqliteConnectionStringBuilder
             {
-                DataSource = sealed_, Mode = SqliteOpenMode.ReadWrite, Pooling = false,
+                DataSource = sealedPath, Mode = SqliteOpenMode.ReadWrite, Pooling = false,
             };
             using (var connection = new SqliteConnection(check.ToString()))
             {
@@ -273,7 +273,7 @@ public sealed class AppDatabase
             }
             SqliteConnection.ClearAllPools();
             // The null backup argument means no .bak file is kept.
-            File.Replace(sealed_, _path, null);
+            File.Replace(sealedPath, _path, null);
         }
         catch (IOException)
         {
@@ -286,15 +286,15 @@ public sealed class AppDatabase
         finally
         {
             SqliteConnection.ClearAllPools();
-            if (File.Exists(clean))
+            if (File.Exists(copyPath))
             {
-                File.Delete(clean);
+                File.Delete(copyPath);
             }
             // A leftover sealed file is deleted only while the main file still exists, so a sealed
             // file is never deleted when it is the only copy.
-            if (File.Exists(sealed_) && File.Exists(_path))
+            if (File.Exists(sealedPath) && File.Exists(_path))
             {
-                File.Delete(sealed_);
+                File.Delete(sealedPath);
             }
             if (File.Exists(_path + ".bak"))
             {

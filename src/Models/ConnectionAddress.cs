@@ -9,16 +9,16 @@ public static class ConnectionAddress
     /// </summary>
     public static (string Name, string Host) Resolve(string name, string host)
     {
-        var id = name.Trim();
-        var adres = host.Trim();
-        if (adres.Length == 0)
+        var resolvedName = name.Trim();
+        var resolvedHost = host.Trim();
+        if (resolvedHost.Length == 0)
         {
-            adres = id;
+            resolvedHost = resolvedName;
         }
-        if (id.Length == 0)
+        if (resolvedName.Length == 0)
         {
-            id = adres;
+            resolvedName = resolvedHost;
         }
-        return (id, adres);
+        return (resolvedName, resolvedHost);
     }
 }

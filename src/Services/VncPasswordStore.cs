@@ -39,9 +39,9 @@ public sealed class VncPasswordStore
         }
         // A linear scan over every stored entry; only the matching blob is unsealed, so entries
         // sealed under another key are not touched.
-        foreach (var (password, _, blob) in _passwords.List())
+        foreach (var (entryId, _, blob) in _passwords.List())
         {
-            if (password == id)
+            if (entryId == id)
             {
                 return CredentialProtector.Open(Key(), blob);
             }

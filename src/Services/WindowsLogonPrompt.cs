@@ -38,10 +38,10 @@ public static class WindowsLogonPrompt
             var user = new StringBuilder(513);
             var domain = new StringBuilder(256);
             var password = new StringBuilder(256);
-            var max1 = user.Capacity;
-            var max2 = domain.Capacity;
-            var max3 = password.Capacity;
-            if (!CredUnPackAuthenticationBuffer(0, outBuffer, outSize, user, ref max1, domain, ref max2, password, ref max3))
+            var maxUser = user.Capacity;
+            var maxDomain = domain.Capacity;
+            var maxPassword = password.Capacity;
+            if (!CredUnPackAuthenticationBuffer(0, outBuffer, outSize, user, ref maxUser, domain, ref maxDomain, password, ref maxPassword))
             {
                 return null;
             }

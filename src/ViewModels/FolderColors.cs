@@ -4,7 +4,7 @@ using System.Windows.Media;
 namespace RdpMAN.ViewModels;
 
 /// <summary>
-/// Oturum klasörü renkleri (<see cref="SessionTreeGroupViewModel.Color"/>): sabit ürün paleti,
+/// Oturum klasörü renkleri (<see cref="TreeNodeVM.FolderColor"/>): sabit ürün paleti,
 /// <c>#RRGGBB</c> normalizasyonu ve donmuş çizim fırçaları.
 /// </summary>
 public static class FolderColors

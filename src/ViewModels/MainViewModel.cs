@@ -492,12 +492,12 @@ v0.21
 
     private static bool SameAccount(SessionTabVM tab, SessionCredential? credential)
     {
-        var name = tab.Credential;
+        var current = tab.Credential;
         // Two null credentials match each other; a null credential never matches a non-null one.
         // Otherwise user and domain are compared case-insensitively and the password is ignored.
-        if (name is null || credential is null) return name is null && credential is null;
-        return string.Equals(name.Username, credential.Username, StringComparison.OrdinalIgnoreCase)
-            && string.Equals(name.Domain, credential.Domain, StringComparison.OrdinalIgnoreCase);
+        if (current is null || credential is null) return current is null && credential is null;
+        return string.Equals(current.Username, credential.Username, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(current.Domain, credential.Domain, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
