@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace RdpMAN.Models;
 
 public enum AppTheme

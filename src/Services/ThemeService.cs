@@ -54,10 +54,9 @@ public sealed class ThemeService
         if (e.Category != UserPreferenceCategory.General || _requested != AppTheme.System)
             return;
 
-        Application? app = Application.Current;
         // SystemEvents can raise this off the UI thread, so the reapply is queued on the
         // dispatcher; it is skipped when no Application exists.
-        app?.Dispatcher.BeginInvoke(() => Apply(AppTheme.System));
+        Application.Current?.Dispatcher.BeginInvoke(() => Apply(AppTheme.System));
     }
 
     /// <summary>

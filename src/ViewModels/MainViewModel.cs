@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -692,10 +691,9 @@ v0.21
                 continue;
             PaletteHits.Add(node);
         }
-        var text = FilterText.Trim();
-        var known = text.Length > 0 && Flatten(Roots).Any(node => !node.IsFolder && SameDevice(node, text));
-        ShowQuickConnect = text.Length > 0 && !known && TryReadAddress(text, QuickProtocol, out _, out _);
-        PreferDirectConnect = ShowQuickConnect && (PaletteHits.Count == 0 || LooksLikeAddress(text));
+        var known = query.Length > 0 && Flatten(Roots).Any(node => !node.IsFolder && SameDevice(node, query));
+        ShowQuickConnect = query.Length > 0 && !known && TryReadAddress(query, QuickProtocol, out _, out _);
+        PreferDirectConnect = ShowQuickConnect && (PaletteHits.Count == 0 || LooksLikeAddress(query));
         QuickConnectLabel = ShowQuickConnect ? $"{ConnectionProtocol.Label(QuickProtocol)} ile bağlan" : "";
     }
 

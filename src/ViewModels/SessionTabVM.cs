@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RdpMAN.Models;

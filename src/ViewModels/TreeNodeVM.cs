@@ -1,6 +1,4 @@
-using System.CodeDom.Compiler;
 using System.Collections.ObjectModel;
-using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RdpMAN.Models;
 
